@@ -44,7 +44,7 @@ public sealed partial class ObriZaAtasSync : Indicator
             // Futures suffix. This is the only venue whose quantity units are treated as verified.
             if (!string.Equals(security.SecurityId, security.Code + "@BinanceFutures", StringComparison.OrdinalIgnoreCase))
                 return "SOURCE_CRYPTO_VOLUME_UNVERIFIED";
-            var symbol = AtasAutoSetup.ResolveSymbol(assetType, security.Code);
+            var symbol = AtasAutoSetup.ResolveSymbol(assetType, security.Code, null);
             var quote = AtasAutoSetup.CryptoQuoteCurrency(symbol);
             if (quote == null) return "CRYPTO_REQUIRES_LINEAR_STABLECOIN_PAIR";
             // The base and quote metadata are compared only when ATAS supplies them; blank
