@@ -8,7 +8,8 @@ using System.Threading;
 namespace ObriZa.AtasSync;
 
 public sealed class SyncJournalEntry {
-    public string Key, Kind, ExecutionId, OrderKey, Symbol, Title, Text, IdempotencyKey, AnnotationId;
+    public string Key, Kind, ExecutionId, OrderKey, Symbol, Title, Text, IdempotencyKey;
+    public bool Applied;
 }
 
 /// <summary>
@@ -58,10 +59,10 @@ public sealed class SyncJournal {
             Add(new SyncJournalEntry { Key = "link/" + executionId + "/" + entry.Key, Kind = "upload", ExecutionId = executionId, OrderKey = orderKey, Symbol = entry.Symbol, Title = entry.Title, Text = entry.Text });
     }
 
-    internal SyncJournalEntry[] PendingUploads() { lock (gate) return entries.Values.Where(e => e.Kind == "upload" && e.AnnotationId == null).ToArray(); }
+    internal SyncJournalEntry[] PendingUploads() { lock (gate) return entries.Values.Where(e => e.Kind == "upload" && !e.Applied).ToArray(); }
 
-    internal void MarkApplied(SyncJournalEntry entry, string annotationId) {
-        lock (gate) { entry.AnnotationId = annotationId; Save(entry); }
+    internal void MarkApplied(SyncJournalEntry entry) {
+        lock (gate) { entry.Applied = true; Save(entry); }
     }
 
     private void Add(SyncJournalEntry entry) {
@@ -121,8 +122,9 @@ public sealed class SyncJournalSender : IDisposable {
             var tradeId = (string)((Dictionary<string, object>)trades[0])["trade_id"];
             var annotation = transport.Send("POST", "/api/v2/journal/trade-annotations", entry.IdempotencyKey,
                 Json(new { trade_id = tradeId, source_execution_id = entry.ExecutionId, title = entry.Title, text = entry.Text }));
-            if (annotation.StatusCode != 201 && annotation.StatusCode != 200) return Rejected(annotation);
-            journal.MarkApplied(entry, (string)json.Deserialize<Dictionary<string, object>>(annotation.Body)["annotation_id"]);
+            // The transport passes a 201's body on only as an error code, so the status alone confirms it.
+            if (annotation.StatusCode != 201 || SyncProtocolError.ReadServerCode(annotation.Body) != null) return Rejected(annotation);
+            journal.MarkApplied(entry);
             applied++;
         }
         if (applied > 0) Report("JOURNAL NOTE APPLIED: " + applied + " note(s) attached to their ObriZa trade.");
