@@ -62,13 +62,11 @@ public sealed class SyncSpool : IDisposable {
         catch (IOException) { throw new InvalidOperationException("SYNC_SPOOL_LOCKED"); }
         try {
             var contractPath = Path.Combine(Root, "capture.contract");
-            if (File.Exists(contractPath)) {
-                var stored = File.ReadAllText(contractPath, Encoding.UTF8);
-                // Another contract is accepted only when the stored one is a known older variant.
-                if (stored != value.CaptureContract && !(value.UpgradeableCaptureContracts ?? new string[0]).Contains(stored, StringComparer.Ordinal))
-                    throw new InvalidOperationException("SYNC_SETTINGS_INVALID");
-            }
-            AtomicWrite(contractPath, Encoding.UTF8.GetBytes(value.CaptureContract));
+            var stored = File.Exists(contractPath) ? File.ReadAllText(contractPath, Encoding.UTF8) : null;
+            // Another contract is accepted only when the stored one is a known older variant.
+            if (stored != null && stored != value.CaptureContract && !(value.UpgradeableCaptureContracts ?? new string[0]).Contains(stored, StringComparer.Ordinal))
+                throw new InvalidOperationException("SYNC_SETTINGS_INVALID");
+            if (stored != value.CaptureContract) AtomicWrite(contractPath, Encoding.UTF8.GetBytes(value.CaptureContract));
             fillDirectory = Directory.CreateDirectory(Path.Combine(Root, "fills")).FullName;
             batchDirectory = Directory.CreateDirectory(Path.Combine(Root, "batches")).FullName;
             foreach (var path in Directory.GetFiles(fillDirectory, "*.json")) {
@@ -109,7 +107,8 @@ public sealed class SyncSpool : IDisposable {
             }
             if (records.Count - delivered.Count >= settings.MaximumEvents || bytesOnDisk >= settings.MaximumMegabytes * 1048576L)
                 throw new InvalidOperationException("SYNC_SPOOL_FULL");
-            var sequence = records.Count == 0 ? 1 : records.Keys.Max() + 1;
+            // Sequences run 1, 2, ... and no fill is ever removed, so the next one is the count plus one.
+            var sequence = records.Count + 1L;
             var text = Record(sequence, fill);
             Write(Path.Combine(fillDirectory, sequence.ToString("D12", CultureInfo.InvariantCulture) + ".json"), Encoding.UTF8.GetBytes(text));
             records.Add(sequence, text);
@@ -123,7 +122,7 @@ public sealed class SyncSpool : IDisposable {
             if (open != null) return open;
             var sequences = records.Keys.Where(s => !batched.Contains(s)).Take(settings.BatchSize).ToArray();
             if (sequences.Length == 0) return null;
-            var batch = new SyncBatch { Ordinal = batches.Count == 0 ? 1 : batches.Max(b => b.Ordinal) + 1, Key = Guid.NewGuid().ToString("D"), Sequences = sequences };
+            var batch = new SyncBatch { Ordinal = batches.Count + 1L, Key = Guid.NewGuid().ToString("D"), Sequences = sequences };
             // The request body is fixed when the batch is made, so every resubmission under its key
             // sends the same bytes.
             var body = "{\"schema_version\":1,\"client_instance_id\":" + json.Serialize(settings.ClientInstanceId) + ",\"native_account\":" + json.Serialize(settings.NativeAccountName) +
