@@ -163,6 +163,13 @@ public class EngineRuleTests
         using var full = new SyncSpool(Settings(maximumEvents: 1));
         full.Capture(Fill("a"));
         Assert.Equal("SYNC_SPOOL_FULL", Assert.Throws<InvalidOperationException>(() => full.Capture(Fill("b"))).Message);
+
+        // Each receipt rewrites its batch file, so polling a pending batch does not fill the disk limit.
+        using var polled = new SyncSpool(Settings(maximumEvents: 1000));
+        for (var i = 0; i < 100; i++) polled.Capture(Fill("p" + i));
+        var pending = polled.NextBatch();
+        for (var i = 0; i < 3000; i++) polled.RecordStatus(pending, "9b2f4c1e-7d3a-4e5b-8f6c-0a1b2c3d4e5f", "processing", null);
+        polled.Capture(Fill("after"));
     }
 
     [Fact]

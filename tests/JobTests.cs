@@ -60,6 +60,12 @@ public class JobTests
         Assert.Equal("", again.Indicator.SyncSecret);
         Assert.Empty(Directory.GetFiles(Path.Combine(folder, "credentials")));
         Assert.StartsWith("Saved secret removed", again.Indicator.CredentialStorageStatus);
+
+        // With nothing ever saved on this machine there is nothing to delete, and that is no failure.
+        using var fresh = new Chart().Source().Start();
+        fresh.Indicator.ApiOrigin = api.Origin; fresh.Indicator.AllowLoopbackHttp = true; fresh.Indicator.Email = Chart.Email;
+        fresh.Indicator.ForgetSavedSecret = true;
+        Assert.StartsWith("Saved secret removed", fresh.Indicator.CredentialStorageStatus);
     }
 
     [Fact]

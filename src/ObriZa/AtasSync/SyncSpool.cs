@@ -180,5 +180,6 @@ public sealed class SyncSpool : IDisposable {
         Write(BatchPath(batch, ".json"), Encoding.UTF8.GetBytes(json.Serialize(new { key = batch.Key, sequences = batch.Sequences, operation_id = batch.OperationId, status = batch.Status, data_version = batch.DataVersion })));
     }
 
-    private void Write(string path, byte[] bytes) { AtomicWrite(path, bytes); bytesOnDisk += bytes.Length; }
+    // A rewrite replaces the old file, so only the change in size counts towards the limit.
+    private void Write(string path, byte[] bytes) { var replaced = File.Exists(path) ? new FileInfo(path).Length : 0; AtomicWrite(path, bytes); bytesOnDisk += bytes.Length - replaced; }
 }

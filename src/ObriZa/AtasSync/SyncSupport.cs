@@ -54,7 +54,7 @@ public sealed class SyncCredentialStore {
         return File.Exists(path) ? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(origin, email), DataProtectionScope.CurrentUser)) : "";
     }
 
-    public void Forget(string origin, string email) { File.Delete(PathOf(origin, email)); }
+    public void Forget(string origin, string email) { if (Directory.Exists(directory)) File.Delete(PathOf(origin, email)); }
 
     private static byte[] Entropy(string origin, string email) { return Encoding.UTF8.GetBytes("obriza-atas-credential-v1\n" + origin + "\n" + email); }
     private string PathOf(string origin, string email) { return Path.Combine(directory, SyncSpool.Hash(Entropy(origin, email)) + ".secret"); }
