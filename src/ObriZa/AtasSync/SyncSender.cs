@@ -34,7 +34,7 @@ namespace ObriZa.AtasSync
                 }
             }
             catch (SyncConnectionException ex) when (ex.Code == "PRO_REQUIRED")
-            { report("SYNC STOPPED: ATAS sync requires an active ObriZa PRO subscription or higher. Please upgrade at https://obriza.com/accounts/subscription/ then click Retry sync. Pending data retained."); }
+            { report("SYNC STOPPED: " + SyncConnectionException.UpgradeMessage + " Pending data retained."); }
             catch (SyncDeliveryException ex)
             { report("SYNC STOPPED http=" + ex.StatusCode + " stage=" + ex.Stage + " code=" + ex.Code + " retained_batch=true"); }
             catch (Exception ex)

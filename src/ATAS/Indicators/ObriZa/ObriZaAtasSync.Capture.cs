@@ -237,7 +237,7 @@ public sealed partial class ObriZaAtasSync : Indicator
     [Display(Name = "Subscription requirement / upgrade", GroupName = "ObriZa", Order = 7)]
     [ReadOnly(true)]
     [System.Xml.Serialization.XmlIgnore]
-    public string SubscriptionRequirement => "Active PRO or higher required. Upgrade: https://obriza.com/accounts/subscription/";
+    public string SubscriptionRequirement => "Active PRO or higher required. Upgrade: " + SyncConnectionException.SubscriptionUrl;
 
     [Browsable(false)] public string LastMappedAccountId { get => lastDetectedAccount; set => lastDetectedAccount = value; }
     [Browsable(false)] public string LastMappedSecurityId { get => lastDetectedSecurity; set => lastDetectedSecurity = value; }
@@ -1094,13 +1094,12 @@ public sealed partial class ObriZaAtasSync : Indicator
         // run. syncRequested is left unchanged, so the enable preference survives, and
         // StartIfEnabled stays blocked until a restart clears faultPaused.
         enabled = false; faultPaused = true; cancellation?.Cancel(); deliveryHttpStatus = null;
-        if (error is SyncConnectionException { Code: "PRO_REQUIRED" })
+        if (error is SyncConnectionException { Code: "PRO_REQUIRED" } proRequired)
         {
-            const string upgrade = "ATAS sync requires an active ObriZa PRO subscription or higher. Please upgrade at https://obriza.com/accounts/subscription/ then click Retry sync.";
-            status = upgrade;
+            status = SyncConnectionException.UpgradeMessage;
             chartFailureCode = "PRO_REQUIRED";
             ReportDiagnostic("PRO_REQUIRED",
-                (error as SyncConnectionException)?.StatusCode);
+                proRequired.StatusCode);
             RefreshSettings();
             return;
         }
@@ -1143,7 +1142,7 @@ public sealed partial class ObriZaAtasSync : Indicator
                 // A stopped sender pauses sync just as Halt does. The HTTP status, accepted
                 // between 0 and 599, is kept for the chart's detail line.
                 enabled = false; faultPaused = true; cancellation?.Cancel(); deliveryHttpStatus = SenderMetric(message, "http=", 599);
-                chartFailureCode = message.Contains("ATAS sync requires an active ObriZa PRO subscription or higher. Please upgrade at https://obriza.com/accounts/subscription/ then click Retry sync.")
+                chartFailureCode = message.Contains(SyncConnectionException.UpgradeMessage)
                     ? "PRO_REQUIRED" : SenderErrorCode(message) ?? "DELIVERY_STOPPED";
             }
         }
@@ -1228,7 +1227,7 @@ public sealed partial class ObriZaAtasSync : Indicator
                         deliveryHttpStatus.Value.ToString(CultureInfo.InvariantCulture) + "). Saved fills are retained.");
                 detail.Add(failure == "PRO_REQUIRED" ? "Upgrade to PRO or higher, then click Retry sync." : SetupHelp(failure));
                 if (syncRequested) detail.Add("Enable sync is still on. Delivery is paused; your settings are kept.");
-                if (failure == "PRO_REQUIRED") detail.Add("https://obriza.com/accounts/subscription/");
+                if (failure == "PRO_REQUIRED") detail.Add(SyncConnectionException.SubscriptionUrl);
             }
             else if (!enabled)
             {
