@@ -15,8 +15,8 @@ namespace ObriZa.AtasSync
         private Thread thread;
         private int failures;
 
-        public SyncSender(SyncSpool journal, ISyncTransport http, Action<string> status)
-        { spool = journal; transport = http; report = status; }
+        public SyncSender(SyncSpool spool, ISyncTransport transport, Action<string> status)
+        { this.spool = spool; this.transport = transport; report = status; }
         public void Start()
         {
             if (thread != null) throw new InvalidOperationException("Sender already started.");
