@@ -524,8 +524,7 @@ public sealed partial class ObriZaAtasSync : Indicator
             while (!token.IsCancellationRequested && directory == null)
             {
                 lock (gate) RequireConfiguration(config);
-                var discoveryTransientRecord = false;
-                var discoveryDelaySeconds = 0;
+                var discoveryFailedTransiently = false;
                 try
                 {
                     // A separate transport is used per attempt, with no client instance or
@@ -537,16 +536,15 @@ public sealed partial class ObriZaAtasSync : Indicator
                 catch (SyncConnectionException error) when (!IsRetryableDiscovery(error)) { throw; }
                 catch (SyncConnectionException error)
                 {
-                    discoveryTransientRecord = true;
-                    discoveryDelaySeconds = retryDelay;
+                    discoveryFailedTransiently = true;
                     ReportDiagnostic("ACCOUNT_DISCOVERY_RETRY", error.StatusCode);
                     SetStatus($"Account discovery temporarily unavailable (HTTP {error.StatusCode}). Retrying; sync is not active yet.");
                 }
                 // The delay runs outside the catch so cancellation during the wait escapes as
                 // OperationCanceledException and ends the run quietly.
-                if (discoveryTransientRecord)
+                if (discoveryFailedTransiently)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(discoveryDelaySeconds), token).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(retryDelay), token).ConfigureAwait(false);
                     retryDelay = Math.Min(retryDelay * 2, 60);
                 }
             }
@@ -563,23 +561,21 @@ public sealed partial class ObriZaAtasSync : Indicator
             if (!directory.SupportedAssetTypes.Contains(config.Mapping.AssetType))
                 throw new InvalidOperationException("API_ASSET_TYPE_NOT_SUPPORTED");
             lock (gate) { token.ThrowIfCancellationRequested(); RequireConfiguration(config); ValidateSelectedSource(config); }
-            var spoolDirectory = spoolRoot;
-            var clientInstance = SyncIdentity.Resolve(spoolDirectory, config.Origin, config.Email, config.Mapping.NativeBinding, config.AccountId);
+            var clientInstance = SyncIdentity.Resolve(spoolRoot, config.Origin, config.Email, config.Mapping.NativeBinding, config.AccountId);
             var settings = new SyncSettings
             {
                 Origin = config.Origin, AllowLoopbackHttp = config.AllowHttp, Email = config.Email,
                 AccountId = config.AccountId, ClientInstanceId = clientInstance,
-                NativeAccountName = config.Mapping.NativeBinding, SpoolRoot = spoolDirectory, BatchSize = 100, MaximumEvents = 10000,
+                NativeAccountName = config.Mapping.NativeBinding, SpoolRoot = spoolRoot, BatchSize = 100, MaximumEvents = 10000,
                 MaximumMegabytes = 128,
                 CaptureContract = BuildCaptureContract(config, config.Mapping.Timezone?.Id ?? "UTC-tagged-only"),
                 UpgradeableCaptureContracts = CompatibleCaptureContracts(config)
             };
             localSpool = new SyncSpool(settings);
-            var syncSpool = localSpool;
             delivery = new SyncBasicTransport(config.Origin, config.AllowHttp, config.Email, config.Secret,
                 clientInstance, config.AccountId);
             SyncJournal syncJournal = null;
-            try { syncJournal = new SyncJournal(syncSpool.Root, 256); }
+            try { syncJournal = new SyncJournal(localSpool.Root, 256); }
             catch
             {
                 lock (gate)
@@ -588,9 +584,9 @@ public sealed partial class ObriZaAtasSync : Indicator
                     journalStatus = "Optional journal storage needs attention; existing evidence retained. Fill capture and delivery continue.";
                 }
             }
-            sender = new SyncSender(syncSpool, delivery, SetStatus);
+            sender = new SyncSender(localSpool, delivery, SetStatus);
             if (syncJournal != null)
-                journalSender = new SyncJournalSender(syncJournal, syncSpool, delivery, SetJournalStatus);
+                journalSender = new SyncJournalSender(syncJournal, localSpool, delivery, SetJournalStatus);
 
             lock (gate)
             {
@@ -599,7 +595,7 @@ public sealed partial class ObriZaAtasSync : Indicator
                 // Publishing active, spool and journal under the gate is what enables OnNewMyTrade
                 // and OnObservedOrder. orderFills is cleared so fill-to-order links never carry
                 // over from a previous run.
-                active = config; spool = syncSpool; journal = syncJournal; orderFills.Clear(); initialSnapshotReady = false;
+                active = config; spool = localSpool; journal = syncJournal; orderFills.Clear(); initialSnapshotReady = false;
                 if (syncJournal != null) journalCaptureFault = false;
             }
             // Senders start only after the first full reconcile succeeds. Until then
