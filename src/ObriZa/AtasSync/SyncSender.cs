@@ -126,8 +126,8 @@ namespace ObriZa.AtasSync
                 object appCode;
                 // Only known server codes are reported as pending, and PRO_REQUIRED is left out
                 // here.
-                if (appError != null && appError.TryGetValue("code", out appCode) && appCode is string && (string)appCode != "PRO_REQUIRED" && SyncProtocolError.IsKnownServerCode((string)appCode))
-                    report("SYNC APPLICATION_PENDING code=" + (string)appCode + " retained_batch=true");
+                if (appError != null && appError.TryGetValue("code", out appCode) && appCode is string code && code != "PRO_REQUIRED" && SyncProtocolError.IsKnownServerCode(code))
+                    report("SYNC APPLICATION_PENDING code=" + code + " retained_batch=true");
             }
             if (SyncSpool.IsBlocked(status)) throw new SyncDeliveryException(result.StatusCode, stage, "SYNC_RECEIPT_BLOCKED");
             // Imports that are not yet applied are polled again after one second.
