@@ -15,7 +15,7 @@ public class EngineRuleTests
 
     static SyncSettings Settings(string root = null, string contract = "contract-v2", int maximumEvents = 100) => new()
     {
-        SpoolRoot = root ?? Temp.Folder(), ClientInstanceId = "1d0c6a52-8a1e-4b7f-9c3d-5e2f7a9b1c04", AccountId = Account, NativeAccountName = "atas-binding-test",
+        SpoolRoot = root ?? TestSupport.Folder(), ClientInstanceId = "1d0c6a52-8a1e-4b7f-9c3d-5e2f7a9b1c04", AccountId = Account, NativeAccountName = "atas-binding-test",
         BatchSize = 100, MaximumEvents = maximumEvents, MaximumMegabytes = 1, CaptureContract = contract, UpgradeableCaptureContracts = new[] { "contract-v1" }
     };
 
@@ -155,7 +155,7 @@ public class EngineRuleTests
     [Fact]
     public void SpoolChecksItsCaptureContractAndItsLimits()
     {
-        var root = Temp.Folder();
+        var root = TestSupport.Folder();
         new SyncSpool(Settings(root, "contract-v1")).Dispose();
         new SyncSpool(Settings(root, "contract-v2")).Dispose();
         Assert.Equal("SYNC_SETTINGS_INVALID", Assert.Throws<InvalidOperationException>(() => new SyncSpool(Settings(root, "contract-v3"))).Message);
@@ -195,7 +195,7 @@ public class EngineRuleTests
     [Fact]
     public void IdentityIsStableAndRefusesChangedMappingsOrMissingDeviceEvidence()
     {
-        var root = Temp.Folder();
+        var root = TestSupport.Folder();
         var first = SyncIdentity.Resolve(root, "https://api.example.com", "Trader@Example.com ", "atas-binding-1", Account);
         Assert.Equal(first, SyncIdentity.Resolve(root, "https://api.example.com", "trader@example.com", "atas-binding-1", Account));
         Assert.NotEqual(first, SyncIdentity.Resolve(root, "https://api.example.com", "trader@example.com", "atas-binding-2", Account));
@@ -204,7 +204,7 @@ public class EngineRuleTests
         File.WriteAllText(mapping, File.ReadAllText(mapping).Replace("atas-binding-1", "atas-binding-9"));
         Assert.Equal("SYNC_MAPPING_CHANGED", Assert.Throws<InvalidOperationException>(() => SyncIdentity.Resolve(root, "https://api.example.com", "trader@example.com", "atas-binding-1", Account)).Message);
 
-        var bare = Temp.Folder();
+        var bare = TestSupport.Folder();
         File.WriteAllText(Path.Combine(bare, "stray.txt"), "");
         Assert.Equal("SYNC_DEVICE_EVIDENCE_MISSING", Assert.Throws<InvalidOperationException>(() => SyncIdentity.Resolve(bare, "https://api.example.com", "trader@example.com", "atas-binding-1", Account)).Message);
     }
@@ -233,7 +233,7 @@ public class EngineRuleTests
     [Fact]
     public void TransportAndJournalApiMeetAsTheContractSays()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         using var unpaid = new SyncBasicTransport(api.Origin, true, Chart.Email, Chart.Secret);
         var refused = unpaid.Send("POST", "/api/v2/journal/accounts", null, Encoding.UTF8.GetBytes("{}"));
         Assert.Equal("PRO_REQUIRED", new SyncConnectionException(refused.StatusCode, refused.Body).Code);

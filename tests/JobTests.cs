@@ -39,8 +39,8 @@ public class JobTests
     [Fact]
     public void SecretIsSavedEncryptedForItsProfileRestoredAndForgotten()
     {
-        using var api = Temp.Api();
-        var folder = Temp.Folder();
+        using var api = TestSupport.Api();
+        var folder = TestSupport.Folder();
         using (var first = new Chart(folder).Source().Start().Credentials(api))
             Assert.Equal(Chart.Secret, first.Indicator.SyncSecret);
         var saved = Directory.GetFiles(Path.Combine(folder, "credentials"));
@@ -71,7 +71,7 @@ public class JobTests
     [Fact]
     public void ValidateSetupAcceptsACompleteSetupAndHaltsOnAMissingSetting()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         using var chart = new Chart().Source().Start().Credentials(api);
         chart.Indicator.ValidateSetup = true;
         Assert.StartsWith("Local setup is valid.", chart.Indicator.SyncStatus);
@@ -85,23 +85,23 @@ public class JobTests
     [Fact]
     public void EnablingForAnUnpaidUserShowsProRequiredAndAWrongSecretIsNotAuthorized()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         using var chart = new Chart().Source().Start().Credentials(api);
         chart.Indicator.EnableSync = true;
-        Temp.Until(() => chart.Title == "OBRIZA - PRO REQUIRED", () => chart.Indicator.SyncStatus);
+        TestSupport.Until(() => chart.Title == "OBRIZA - PRO REQUIRED", () => chart.Indicator.SyncStatus);
         Assert.Contains("requires an active ObriZa PRO subscription", chart.Indicator.SyncStatus);
         Assert.Equal("ObriZa · PRO required", ATAS.Indicators.ObriZa.ObriZaAtasSync.CompactChartStatusText(chart.Title));
         Assert.True(chart.Indicator.EnableSync);
 
         chart.Indicator.SyncSecret = "wrong-secret";
-        Temp.Until(() => chart.Indicator.SyncStatus.StartsWith("Sync halted: NOT_AUTHORIZED.", StringComparison.Ordinal), () => chart.Indicator.SyncStatus);
+        TestSupport.Until(() => chart.Indicator.SyncStatus.StartsWith("Sync halted: NOT_AUTHORIZED.", StringComparison.Ordinal), () => chart.Indicator.SyncStatus);
         Assert.Equal("OBRIZA - NEEDS ATTENTION", chart.Title);
     }
 
     [Fact]
     public void CachedFillsInsideTheLookbackAreDeliveredOnceAndThoseBeforeTheHistoryStartAreNot()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         var batches = 0;
         api.Log = line => { if (line == "POST /api/v2/journal/execution-batches 202") Interlocked.Increment(ref batches); };
         api.GrantPro(Chart.Email);
@@ -114,7 +114,7 @@ public class JobTests
         chart.Indicator.ReconcileSeconds = 2;
         chart.Start().Credentials(api);
         chart.Indicator.EnableSync = true;
-        Temp.Until(() => chart.Lines.Contains("Last confirmed batch: 1 fills applied"), () => chart.Indicator.SyncStatus + "\n" + chart.Lines);
+        TestSupport.Until(() => chart.Lines.Contains("Last confirmed batch: 1 fills applied"), () => chart.Indicator.SyncStatus + "\n" + chart.Lines);
         Assert.Equal("SYNC RECEIPT status=applied records=1", chart.Indicator.SyncStatus);
         Thread.Sleep(2600);
         var execution = Assert.Single(api.Executions);
@@ -126,18 +126,18 @@ public class JobTests
     [Fact]
     public void ALiveFillReachesTheApiAndAFillWhileSyncIsOffIsOnlyCounted()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         api.GrantPro(Chart.Email);
         using var chart = new Chart().Source().Start().Credentials(api);
         chart.Indicator.NewMyTrade(chart.Fill("while-off", DateTime.UtcNow));
-        Temp.Until(() => chart.Log.Contains("FILL_CALLBACK_SYNC_DISABLED"));
+        TestSupport.Until(() => chart.Log.Contains("FILL_CALLBACK_SYNC_DISABLED"));
 
         chart.Indicator.EnableSync = true;
         chart.Active();
         var live = chart.Fill("live-1", DateTime.UtcNow, side: OrderDirections.Sell, quantity: 2);
         chart.Manager.Trades.Add(live);
         chart.Indicator.NewMyTrade(live);
-        Temp.Until(() => api.Executions.Length == 1, () => chart.Indicator.SyncStatus);
+        TestSupport.Until(() => api.Executions.Length == 1, () => chart.Indicator.SyncStatus);
         Assert.Equal(2m, api.Executions[0].Quantity);
         Assert.Equal("sell", api.Executions[0].Side);
         Assert.Contains("Live fill notifications this session: 2.", chart.Lines);
@@ -146,7 +146,7 @@ public class JobTests
     [Fact]
     public void OrderCommentsAndQueuedNotesEndAsAnnotationsOnTheirTrade()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         api.GrantPro(Chart.Email);
         using var chart = new Chart().Source();
         var split = new Order { Id = "order-2", Comment = "split entry", Portfolio = chart.Manager.Portfolio, Security = chart.Manager.Security, AccountID = "Sim101", SecurityId = "ESH5@CME", QuantityToFill = 2 };
@@ -162,7 +162,7 @@ public class JobTests
         chart.Manager.OrderList.Add(order);
         chart.Manager.Trades.Add(fill);
         chart.Indicator.NewMyTrade(fill);
-        Temp.Until(() => api.Annotations.Any(a => a.Title == "ATAS order comment"), () => chart.Indicator.JournalStatus);
+        TestSupport.Until(() => api.Annotations.Any(a => a.Title == "ATAS order comment"), () => chart.Indicator.JournalStatus);
         var comment = api.Annotations.Single(a => a.Title == "ATAS order comment");
         Assert.Equal("breakout entry", comment.Text);
         Assert.StartsWith("JOURNAL NOTE APPLIED", chart.Indicator.JournalStatus);
@@ -172,7 +172,7 @@ public class JobTests
         chart.Indicator.NoteText = "Entered on the retest.";
         chart.Indicator.QueueNote = true;
         Assert.StartsWith("Note saved locally.", chart.Indicator.JournalStatus);
-        Temp.Until(() => api.Annotations.Any(a => a.Title == "Review"), () => chart.Indicator.JournalStatus);
+        TestSupport.Until(() => api.Annotations.Any(a => a.Title == "Review"), () => chart.Indicator.JournalStatus);
         Assert.Equal(comment.TradeId, api.Annotations.Single(a => a.Title == "Review").TradeId);
 
         chart.Indicator.NoteText = " ";
@@ -186,17 +186,17 @@ public class JobTests
     [Fact]
     public void PauseRetryAndAnEditedSettingRestartTheRun()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         using var chart = new Chart().Source().Start().Credentials(api);
         chart.Indicator.EnableSync = true;
-        Temp.Until(() => chart.Title == "OBRIZA - PRO REQUIRED");
+        TestSupport.Until(() => chart.Title == "OBRIZA - PRO REQUIRED");
         api.GrantPro(Chart.Email);
         chart.Indicator.RetrySync = true;
         chart.Active();
 
         chart.Indicator.HistoryLookbackDays = 3;
         chart.Indicator.FinishRecalculate();
-        Temp.Until(() => chart.Log.Split("ACCOUNT_DISCOVERY_STARTED").Length == 4, () => chart.Log);
+        TestSupport.Until(() => chart.Log.Split("ACCOUNT_DISCOVERY_STARTED").Length == 4, () => chart.Log);
         chart.Active();
 
         chart.Indicator.EnableSync = false;
@@ -222,16 +222,16 @@ public class JobTests
         Assert.True(chart.Indicator.ProcessMouseDown(gear));
         Assert.True(chart.Indicator.ProcessMouseUp(gear));
         // WPF cannot load here, so the request ends in its own diagnostic.
-        Temp.Until(() => chart.Log.Contains("QUICK_SETTINGS_UNAVAILABLE"));
+        TestSupport.Until(() => chart.Log.Contains("QUICK_SETTINGS_UNAVAILABLE"));
     }
 
     [Fact]
     public void ARunsCodesStandInTheDiagnosticLogWithoutTheSecret()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         using var chart = new Chart().Source().Start().Credentials(api);
         chart.Indicator.EnableSync = true;
-        Temp.Until(() => chart.Log.Contains("PRO_REQUIRED http=403"), () => chart.Log);
+        TestSupport.Until(() => chart.Log.Contains("PRO_REQUIRED http=403"), () => chart.Log);
         Assert.StartsWith(chart.Folder, chart.Indicator.DiagnosticLogFile);
         Assert.Contains("INDICATOR_INITIALIZED", chart.Log);
         Assert.Contains("ACCOUNT_DISCOVERY_STARTED", chart.Log);
@@ -242,14 +242,14 @@ public class JobTests
     [Fact]
     public void RemovingTheIndicatorStopsARunningSyncAndKeepsTheSpool()
     {
-        using var api = Temp.Api();
+        using var api = TestSupport.Api();
         api.GrantPro(Chart.Email);
         var chart = new Chart().Source();
         chart.Manager.Trades.Add(chart.Fill("kept-1", DateTime.UtcNow.AddHours(-1)));
         chart.Start().Credentials(api);
         chart.Indicator.EnableSync = true;
         chart.Active();
-        Temp.Until(() => api.Executions.Length == 1);
+        TestSupport.Until(() => api.Executions.Length == 1);
 
         chart.Dispose();
         Assert.Equal("Removed. Pending deliveries remain on disk.", chart.Indicator.SyncStatus);

@@ -25,7 +25,7 @@ sealed class Chart : IDisposable
 
     public Chart(string folder = null)
     {
-        Folder = folder ?? Temp.Folder();
+        Folder = folder ?? TestSupport.Folder();
         Indicator = new ObriZaAtasSync(Folder)
         {
             TradingManager = Manager, TradingStatisticsProvider = new TradingStatisticsProvider(),
@@ -64,12 +64,12 @@ sealed class Chart : IDisposable
     public string Log => File.Exists(Indicator.DiagnosticLogFile) ? File.ReadAllText(Indicator.DiagnosticLogFile) : "";
 
     /// <summary>Waits for the run to be active: the first reconcile is done and the senders run.</summary>
-    public Chart Active() { Temp.Until(() => Title == "OBRIZA - ACTIVE", () => Indicator.SyncStatus); return this; }
+    public Chart Active() { TestSupport.Until(() => Title == "OBRIZA - ACTIVE", () => Indicator.SyncStatus); return this; }
 
     public void Dispose() => Indicator.Dispose();
 }
 
-static class Temp
+static class TestSupport
 {
     public static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "obriza-tests", Guid.NewGuid().ToString("N"))).FullName;
 
