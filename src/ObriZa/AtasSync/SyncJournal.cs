@@ -133,9 +133,8 @@ public sealed class SyncJournalSender : IDisposable {
     }
 
     private int Rejected(SyncHttpResult result) {
-        var transient = result.StatusCode == 0 || result.StatusCode == 408 || result.StatusCode == 429 || result.StatusCode >= 500;
         Report("JOURNAL PENDING http=" + result.StatusCode + " code=" + (SyncProtocolError.ReadServerCode(result.Body) ?? "HTTP_REJECTED") + ": notes retained, retrying later.");
-        return transient ? Math.Max(2000, Math.Min(300, result.RetryAfterSeconds) * 1000) : 30000;
+        return result.IsTransient ? Math.Max(2000, Math.Min(300, result.RetryAfterSeconds) * 1000) : 30000;
     }
 
     private byte[] Json(object value) { return Encoding.UTF8.GetBytes(json.Serialize(value)); }

@@ -14,6 +14,9 @@ public sealed class SyncHttpResult {
     public string Body;
     public int RetryAfterSeconds;
     public string ProtocolError;
+
+    /// <summary>No answer (status 0), 408, 429 or any 5xx: the request may be sent again later.</summary>
+    public bool IsTransient => StatusCode == 0 || StatusCode == 408 || StatusCode == 429 || StatusCode >= 500;
 }
 
 /// <summary>

@@ -58,7 +58,7 @@ namespace ObriZa.AtasSync
                 submit ? spool.RequestBytes(batch) : null);
             // Status 0, 408, 429 and any 5xx are treated as transient: the batch stays in the
             // spool and is sent again later.
-            if (result.StatusCode == 0 || result.StatusCode == 408 || result.StatusCode == 429 || result.StatusCode >= 500)
+            if (result.IsTransient)
             {
                 // Capping the count at 8 keeps the shift small, so 500 << 8 = 128000 is reached
                 // before the 60000 cap applies.
